@@ -49,7 +49,7 @@ namespace ModManagement.Internal
         }
 
         ///<summary>This method is editor compatible.</summary>
-        public static Sprite LoadSprite(byte[] bytes)
+        public static UnityEngine.Sprite LoadSprite(byte[] bytes)
         {
             var tex = LoadTexture(bytes, new ModManager.TextureSettings()
             {
@@ -60,7 +60,7 @@ namespace ModManagement.Internal
             });
 
             // The rectangle covers the whole texture, and the pivot (0.5, 0.5) sits at its centre.
-            return Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), Vector2.one * 0.5f);
+            return UnityEngine.Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), Vector2.one * 0.5f);
         }
 
         ///<summary>This method is editor compatible.</summary>
