@@ -123,9 +123,13 @@ namespace ModManagement.Sprite
         }
 
         /// <summary>
-        /// Raises the parameterless OnAnimationComplete.
+        /// Raises the parameterless OnAnimationComplete and the interface's, which gets Current.
         /// </summary>
-        private void HandleAnimationComplete() => OnAnimationComplete?.Invoke();
+        private void HandleAnimationComplete()
+        {
+            OnAnimationComplete?.Invoke();
+            _onAnimationComplete?.Invoke(Current);
+        }
 
         private void HandleTrigger(string trigger) => OnAnimationTrigger?.Invoke(trigger);
 

@@ -64,7 +64,7 @@ namespace ModManagement.Sprite
             // Starts empty so a sprite without layers still builds, with no materials or sprites.
             var layers = new SpriteLayer[0];
 
-            if (layerNodes == null)
+            if (layerNodes == JValue.Null)
             {
                 MyErrorLogMethod("is missing its layers node");
             }

@@ -106,7 +106,7 @@ namespace ModManagement.Sprite
                     var uv0 = new float3(u + halfPixelOffset.x, v + halfPixelOffset.y, 0f);
                     var uv1 = new float3(u + halfPixelOffset.x, v + uvHeight - halfPixelOffset.y, 0f);
                     var uv2 = new float3(u + uvWidth - halfPixelOffset.x, v + uvHeight - halfPixelOffset.y, 0f);
-                    var uv3 = new float3(u + uvWidth + halfPixelOffset.x, v + halfPixelOffset.y, 0f);
+                    var uv3 = new float3(u + uvWidth - halfPixelOffset.x, v + halfPixelOffset.y, 0f);
 
                     // Quads are centred horizontally and start at y 0, matching a bottom-centre
                     // pivot; 32 pixels at 16 per unit gives width 2.
