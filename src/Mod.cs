@@ -17,7 +17,6 @@ namespace ModManagement
 {
     public class Mod : IMod
     {
-        private readonly ModManager.TextureSettings _textureSettings;
         private readonly List<string> _tags = new List<string>();
         private readonly Dictionary<string, ModValueCache<string>> _texts = new Dictionary<string, ModValueCache<string>>();
         private readonly ModValueCache<string> _noTexts = new ModValueCache<string>(null);
@@ -32,8 +31,7 @@ namespace ModManagement
         {
             this.path = path;
             name = Path.GetFileName(path.ToString());
-            _textureSettings = textureSettings;
-            _textures = new ModValueCache<Texture2D>(FileLoader(bytes => Utilities.LoadTexture(bytes, _textureSettings)));
+            _textures = new ModValueCache<Texture2D>(FileLoader(bytes => Utilities.LoadTexture(bytes, textureSettings)));
             _sprites = new ModValueCache<UnityEngine.Sprite>(FileLoader(Utilities.LoadSprite));
         }
 

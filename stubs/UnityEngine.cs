@@ -103,8 +103,8 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal readonly List<Transform> _children = new();
+        private Transform _parent;
 
-        public Transform parent { get; private set; }
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
@@ -114,8 +114,8 @@ namespace UnityEngine
 
         public void SetParent(Transform parent)
         {
-            this.parent?._children.Remove(this);
-            this.parent = parent;
+            _parent?._children.Remove(this);
+            _parent = parent;
             parent?._children.Add(this);
         }
     }
