@@ -199,6 +199,15 @@ namespace ModManagement.Tests
             Assert.Equal(new[] { "a.txt", "a.txt" }, calls);
             Assert.Equal(new[] { "loaded", "loaded", "added" }, results);
             Assert.Throws<ArgumentException>(() => cache.AddValue("a", "again"));
+
+            var pending = new List<Action<string>>();
+            var slow = new ModValueCache<string>((path, onComplete) => pending.Add(onComplete));
+            slow.Add("a", "a.wav");
+            slow.Load("a", results.Add);
+            slow.Load("a", results.Add);
+            pending[0]("first");
+            pending[1]("second");
+            Assert.Equal(new[] { "first", "first" }, results.Skip(3));
         }
 
         [Fact]

@@ -50,8 +50,10 @@ namespace ModManagement.Internal
                 // the next Load retries the loader.
                 if (val == null) return;
 
-                _cache.Add(key, val);
-                onComplete?.Invoke(val);
+                // Two loads of one key may both be under way; the first value to arrive is kept
+                // and handed to both.
+                _cache.TryAdd(key, val);
+                onComplete?.Invoke(_cache[key]);
             });
 
             return true;
