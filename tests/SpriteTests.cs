@@ -11,7 +11,7 @@ namespace ModManagement.Tests
 {
     public class SpriteTests
     {
-        // Frame uv rects are x, y of the bottom edge from the top, width, height.
+        // Frame uv rects are x, y of the top edge from the top, width, height.
         private const string HeroJson = """
             {
               "type": "sprite", "version": "1", "scale": 2,
@@ -21,14 +21,15 @@ namespace ModManagement.Tests
                   "subLayers": [{ "texture": "hero", "tags": ["Skin"] }, { "material": "Default", "texture": "hero" }],
                   "animations": [
                     { "name": "walk", "playMode": "LOOP", "rate": 2,
-                      "frames": [{ "rate": 4, "uv": [0, 32, 32, 32], "trigger": "step" }, { "rate": 4, "uv": [32, 32, 32, 32] }] },
-                    { "name": "jump", "playMode": "land", "rate": 1, "frames": [{ "rate": 16, "uv": [0, 64, 32, 32], "trigger": "up" }] },
-                    { "name": "land", "playMode": "STOP", "rate": 1, "frames": [{ "rate": 16, "uv": [32, 64, 32, 32] }] }
+                      "frames": [{ "rate": 4, "uv": [0, 0, 32, 32], "trigger": "step" }, { "rate": 4, "uv": [32, 0, 32, 32] }] },
+                    { "name": "jump", "playMode": "land", "rate": 1, "frames": [{ "rate": 16, "uv": [0, 32, 32, 32], "trigger": "up" }] },
+                    { "name": "land", "playMode": "STOP", "rate": 1, "frames": [{ "rate": 16, "uv": [32, 32, 32, 32] }] },
+                    { "name": "hover", "playMode": "fly", "rate": 1, "frames": [{ "rate": 16, "uv": [0, 32, 32, 32] }] }
                   ]
                 },
                 {
                   "name": "shadow", "subLayers": [{ "texture": "hero" }],
-                  "animations": [{ "name": "walk", "playMode": "LOOP", "rate": 1, "frames": [{ "rate": 1, "uv": [0, 64, 64, 64] }] }]
+                  "animations": [{ "name": "walk", "playMode": "LOOP", "rate": 1, "frames": [{ "rate": 1, "uv": [0, 0, 64, 64] }] }]
                 }
               ]
             }
@@ -79,11 +80,16 @@ namespace ModManagement.Tests
             Assert.Equal((32f, 32f, 32f, 32f), (sprite.rect.x, sprite.rect.y, sprite.rect.width, sprite.rect.height));
             Assert.Equal((0.5f, 0f, 16f), (sprite.pivot.x, sprite.pivot.y, sprite.pixelsPerUnit));
             Assert.Same(await mod.LoadSprite("hero.body.walk.0.0"), Renderer(behavior, 0, 0).sprite);
-            Assert.Equal(1 + 8 + 1, mod.ListSprites().Length);
+            Assert.Equal(1 + 10 + 1, mod.ListSprites().Length);
 
             var again = await SpriteGenerator.Generate(mod, "hero", new Material(), 16);
             Assert.Same(sprite, await mod.LoadSprite("hero.body.walk.1.1"));
             Assert.Same(material, Renderer(again, 0, 1).sharedMaterial);
+
+            var shown = Renderer(behavior, 0, 0);
+            await behavior.Setup(mod, new ModManagement.Sprite.Sprite { name = "hero", scale = 1, layers = new SpriteLayer[0] });
+            Assert.True(container.gameObject == null);
+            Assert.Null(shown.sprite);
         }
 
         [Fact]
@@ -129,6 +135,10 @@ namespace ModManagement.Tests
             Assert.Same(await mod.LoadSprite("hero.body.land.1.0"), shown.sprite);
             Assert.Equal(new[] { "jump", "jump" }, completed);
             Assert.Equal(2, completions);
+
+            sprite.PlayAnimation("hover");
+            PlayFrames(3);
+            Assert.Equal(new[] { "jump", "jump", "hover" }, completed);
         }
 
         [Fact]
@@ -192,7 +202,7 @@ namespace ModManagement.Tests
         [Fact]
         public void MeshGeneratorBuildsOneInsetQuadPerRect()
         {
-            var meshes = SpriteMeshGenerator.Generate(new[] { new int4(0, 0, 32, 16), new int4(16, 32, 16, 16) }, new int2(64, 32), 16);
+            var meshes = SpriteMeshGenerator.Generate(new[] { new int4(0, 0, 32, 16), new int4(16, 16, 16, 16) }, new int2(64, 32), 16);
 
             var mesh = meshes[1];
             Assert.Equal(2, meshes.Length);
@@ -203,6 +213,7 @@ namespace ModManagement.Tests
             var uvs = mesh.GetUVs(0);
             float inset = 0.05f / 64;
             Assert.Equal(new[] { 0.25f + inset, 0.25f + inset, 0.5f - inset, 0.5f - inset }, uvs.Select(x => x.x));
+            Assert.Equal(new[] { 0f + inset * 2, 0.5f - inset * 2, 0.5f - inset * 2, 0f + inset * 2 }, uvs.Select(x => x.y));
             Assert.Equal(new[] { 0f, 1f, 1f, 0f }, uvs.Select(x => x.z));
         }
 

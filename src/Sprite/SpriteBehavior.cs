@@ -42,11 +42,15 @@ namespace ModManagement.Sprite
 
         public async UniTask Setup(IMod mod, Sprite sprite, CancellationToken cancellationToken = default)
         {
-            // Clearing first keeps earlier lookups and animators out, since Setup rebuilds
-            // everything for the given sprite.
+            // Clearing first keeps earlier lookups, animators and the old container out, since
+            // Setup rebuilds everything for the given sprite.
             _gameObjectsWithMaterial.Clear();
             _taggedGameObjects.Clear();
+            foreach (var animator in _animators)
+                animator.Dispose();
             _animators.Clear();
+            if (_container != null)
+                Destroy(_container.gameObject);
             name = sprite.name;
 
             _container = CreateChild("Container", transform, Vector3.zero, sprite.scale).transform;

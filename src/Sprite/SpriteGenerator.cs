@@ -165,9 +165,9 @@ namespace ModManagement.Sprite
                             var frame = animation.frames[frameIndex];
                             // The frame uv is x, y, width, height in pixels with y measured from
                             // the top; Unity rects start at the bottom, so y is flipped. With
-                            // height 256 and y 64 the rect starts at 192.
+                            // texture height 256, y 64 and height 32 the rect starts at 160.
                             var subLayerSprite = UnityEngine.Sprite.Create(texture,
-                                new Rect(frame.uv.x, texture.height - frame.uv.y, frame.uv.z, frame.uv.w),
+                                new Rect(frame.uv.x, texture.height - frame.uv.y - frame.uv.w, frame.uv.z, frame.uv.w),
                                 new Vector2(0.5f, 0f),
                                 pixelsPerUnit);
 

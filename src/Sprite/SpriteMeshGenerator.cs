@@ -99,9 +99,9 @@ namespace ModManagement.Sprite
                     var u = (float)rect.x / textureSize.x;
                     var uvWidth = (float)rect.z / textureSize.x;
                     var uvHeight = (float)rect.w / textureSize.y;
-                    // Flips the top-down pixel y into bottom-up UV v; y 0 on a 256 texture gives v
-                    // 1.
-                    var v = 1f - (float)rect.y / textureSize.y;
+                    // Flips the top-down pixel y into bottom-up UV v of the rect's bottom edge; y 0
+                    // and height 64 on a 256 texture give v 0.75.
+                    var v = 1f - (float)(rect.y + rect.w) / textureSize.y;
 
                     var uv0 = new float3(u + halfPixelOffset.x, v + halfPixelOffset.y, 0f);
                     var uv1 = new float3(u + halfPixelOffset.x, v + uvHeight - halfPixelOffset.y, 0f);

@@ -111,9 +111,9 @@ namespace ModManagement.Sprite
                 {
                     case "LOOP": _currentFrame = 0; break;
                     case "STOP": SignalComplete(); Stop(); return;
-                    // If the named animation is missing or is this one, Play returns at once and
-                    // no frame is shown.
-                    default: SignalComplete(); Play(_currentAnimation.playMode); return;
+                    // If the named animation is missing or is this one, Play returns at once, no
+                    // frame is shown and playback stays stopped.
+                    default: SignalComplete(); Stop(); Play(_currentAnimation.playMode); return;
                 }
             }
 
