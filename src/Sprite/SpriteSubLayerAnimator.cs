@@ -20,21 +20,21 @@ namespace ModManagement.Sprite
 
         private readonly SpriteRenderer _spriteRenderer;
         private readonly bool _allowSignals;
-        private readonly Dictionary<string, global::ModManagement.Sprite.Animation> _animations;
+        private readonly Dictionary<string, Animation> _animations;
 
-        private global::ModManagement.Sprite.Animation _currentAnimation;
+        private Animation _currentAnimation;
         private bool _isPlaying;
 
         private int _currentFrame;
         private float _timer;
         private float _currentFrameRate = 1.0f;
 
-        public SpriteSubLayerAnimator(SpriteRenderer spriteRenderer, IEnumerable<global::ModManagement.Sprite.Animation> animations, bool allowSignals)
+        public SpriteSubLayerAnimator(SpriteRenderer spriteRenderer, IEnumerable<Animation> animations, bool allowSignals)
         {
             _spriteRenderer = spriteRenderer;
             _allowSignals = allowSignals;
             // Animation names must be unique; a duplicate name throws.
-            _animations = animations.ToDictionary((key) => key.name, (value) => value);
+            _animations = animations.ToDictionary(animation => animation.name, animation => animation);
 
             // Starts the first animation; an empty set throws here.
             Play(_animations.First().Value.name);
