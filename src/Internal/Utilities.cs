@@ -95,8 +95,7 @@ namespace ModManagement.Internal
             {
                 if (request.result == UnityWebRequest.Result.Success)
                 {
-                    AudioClip myClip = DownloadHandlerAudioClip.GetContent(request);
-                    onComplete?.Invoke(myClip);
+                    onComplete?.Invoke(DownloadHandlerAudioClip.GetContent(request));
                 }
                 else
                 {

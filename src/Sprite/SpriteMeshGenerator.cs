@@ -24,7 +24,7 @@ namespace ModManagement.Sprite
             var nativeUvs = new NativeArray<float3>(input.Length * 4, Allocator.TempJob);
 
             // Setup job parameters
-            var smgJob = new SpriteMeshGeneratorJob
+            var job = new SpriteMeshGeneratorJob
             {
                 input = nativeInput,
                 textureSize = textureSize,
@@ -36,10 +36,9 @@ namespace ModManagement.Sprite
             };
 
             // Schedule and complete job - run the job synchronously
-            JobHandle jobHandle = smgJob.Schedule();
             // Completing here means the buffers are filled before they are read below and before
             // they are disposed.
-            jobHandle.Complete();
+            job.Schedule().Complete();
             
             var meshes = Enumerable.Range(0, input.Length).Select((index) =>
             {
