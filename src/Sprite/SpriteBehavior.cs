@@ -61,8 +61,8 @@ namespace ModManagement.Sprite
         private async UniTask CreateLayer(IMod mod, string modelName, SpriteLayer layer, Transform parent, CancellationToken cancellationToken)
         {
             var layerParent = CreateChild(layer.name, parent, Vector3.zero, 1f);
-            foreach (var t in layer.tags)
-                AddTaggedGameObject(layerParent, t);
+            foreach (var tag in layer.tags)
+                AddTaggedGameObject(layerParent, tag);
             
             // Both pooled lists go back to the pool when this method ends and are cleared before
             // each reuse.
@@ -121,8 +121,8 @@ namespace ModManagement.Sprite
             var spriteRenderer = child.AddComponent<SpriteRenderer>();
             spriteRenderer.sharedMaterial = await mod.LoadMaterial(materialName, cancellationToken);
             AddGameObjectWithMaterial(child, subLayer.material);
-            foreach (var t in subLayer.tags)
-                AddTaggedGameObject(child, t);
+            foreach (var tag in subLayer.tags)
+                AddTaggedGameObject(child, tag);
             return spriteRenderer;
         }
 
@@ -163,16 +163,16 @@ namespace ModManagement.Sprite
         /// <summary>
         /// True if any sub-layer animator knows the clip.
         /// </summary>
-        public bool HasAnimation(string n) => _animators.Any(x => x.Has(n));
+        public bool HasAnimation(string name) => _animators.Any(x => x.Has(name));
 
-        public void PlayAnimation(string n)
+        public void PlayAnimation(string name)
         {
             foreach (var animator in _animators)
-                animator.Play(n);
+                animator.Play(name);
 
             // Only the named overload records the clip, so Current keeps the last named clip even
             // after the parameterless play.
-            _currentClip = n;
+            _currentClip = name;
         }
 
         public void PlayAnimation()
@@ -207,22 +207,22 @@ namespace ModManagement.Sprite
             return _gameObjectsWithMaterial[materialName].ToArray();
         }
 
-        private void AddTaggedGameObject(GameObject obj, string t)
+        private void AddTaggedGameObject(GameObject obj, string tag)
         {
-            t = t.ToLower();
-            if (!_taggedGameObjects.ContainsKey(t))
-                _taggedGameObjects.Add(t, new List<GameObject>());
+            tag = tag.ToLower();
+            if (!_taggedGameObjects.ContainsKey(tag))
+                _taggedGameObjects.Add(tag, new List<GameObject>());
 
-            _taggedGameObjects[t].Add(obj);
+            _taggedGameObjects[tag].Add(obj);
         }
 
-        public GameObject[] GetTaggedGameObjects(string t)
+        public GameObject[] GetTaggedGameObjects(string tag)
         {
-            t = t.ToLower();
-            if (!_taggedGameObjects.ContainsKey(t))
+            tag = tag.ToLower();
+            if (!_taggedGameObjects.ContainsKey(tag))
                 return _missingTag;
 
-            return _taggedGameObjects[t].ToArray();
+            return _taggedGameObjects[tag].ToArray();
         }
 
         public bool IsPlaying => _animators.Any(x => x.IsPlaying);
