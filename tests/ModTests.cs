@@ -1,5 +1,5 @@
 /*
- * The mod jobs, through ModManager and Mod on a mods folder written for each test, then the rules
+ * What mods do, through ModManager and Mod on a mods folder written for each test, then the rules
  * they rest on: the value cache, texture compression, the audio extensions and ignored files.
  */
 using ModManagement.Internal;

@@ -1,6 +1,7 @@
 /*
- * The sprite jobs, through SpriteGenerator.Generate on a mod written for each test, with frames
- * played through the engine stand-in, then the generators' defaults and the mesh generator.
+ * Building and playing sprites, through SpriteGenerator.Generate on a mod written for each test,
+ * with frames played through the engine stand-in, then the generators' defaults and the mesh
+ * generator.
  */
 using Halak;
 using ModManagement.Sprite;
